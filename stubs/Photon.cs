@@ -8,7 +8,14 @@ using UnityEngine;
 
 namespace ExitGames.Client.Photon
 {
-    public class Hashtable : Dictionary<object, object> { }
+    public class Hashtable : Dictionary<object, object>
+    {
+        internal bool Merge(Hashtable props)
+        {
+            foreach (KeyValuePair<object, object> p in props) this[p.Key] = p.Value;
+            return true;
+        }
+    }
     public class EventData
     {
         public byte Code;
@@ -33,11 +40,7 @@ namespace Photon.Realtime
         public string NickName;
         public Hashtable CustomProperties { get; } = new Hashtable();
         public List<EventData> Received { get; } = new List<EventData>();
-        public bool SetCustomProperties(Hashtable props)
-        {
-            foreach (KeyValuePair<object, object> p in props) CustomProperties[p.Key] = p.Value;
-            return true;
-        }
+        public bool SetCustomProperties(Hashtable props) => CustomProperties.Merge(props);
     }
     public class Room
     {
@@ -45,11 +48,7 @@ namespace Photon.Realtime
         public int MasterClientId;
         public Hashtable CustomProperties { get; } = new Hashtable();
         public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
-        public bool SetCustomProperties(Hashtable props)
-        {
-            foreach (KeyValuePair<object, object> p in props) CustomProperties[p.Key] = p.Value;
-            return true;
-        }
+        public bool SetCustomProperties(Hashtable props) => CustomProperties.Merge(props);
     }
     public class LoadBalancingClient
     {
