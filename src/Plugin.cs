@@ -226,7 +226,8 @@ namespace RepoRelics
             try
             {
                 string t = file + ".tmp";
-                File.WriteAllText(t, id + "\tv2\t" + string.Join("\t", profile.Levels) + "\t" + string.Join(",", profile.Receipts) + "\n");
+                Dictionary<string, Profile> all = new Dictionary<string, Profile>(personal) { [id] = profile };
+                File.WriteAllText(t, string.Concat(all.Select(e => e.Key + "\tv2\t" + string.Join("\t", e.Value.Levels) + "\t" + string.Join(",", e.Value.Receipts) + "\n")));
                 if (File.Exists(file)) File.Replace(t, file, file + ".bak");
                 else File.Move(t, file);
                 personal[id] = profile;

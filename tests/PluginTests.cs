@@ -129,11 +129,12 @@ namespace RepoRelics.Tests
         [InlineData(Id + "\tv2\t0\t2\t0\t0\t0\t0\t", "Lv.2 Power Throw")]
         public void ProfileFileLoadsOldAndV2LinesSkipsBadOnesAndKeepsABackup(string line, string shown)
         {
-            string file = line + "\n" + Id + "\t64\n" + Id + "\tv2\t9\t-1\t0\t0\t0\t0\t\n";
+            string file = line + "\n" + Id + "\t64\n" + Id + "\tv2\t9\t-1\t0\t0\t0\t0\t\n" + Bob + "\tv2\t0\t0\t3\t0\t0\t0\t\n";
             Start(profile: file);
             Assert.Contains(shown, Run("key F5", "look"));
             Run("room r", "award 0");
             Assert.Equal(1, Levels()[0]);
+            Assert.EndsWith("\n" + Bob + "\tv2\t0\t0\t3\t0\t0\t0\t\n", File.ReadAllText(ProfileFile));
             Assert.Equal(file, File.ReadAllText(ProfileFile + ".bak"));
         }
 
