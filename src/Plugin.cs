@@ -20,7 +20,7 @@ namespace RepoRelics
         private const string ProfileKey = "den.relics.skills.v2";
         private const string RelicKey = "den.relics.object.v2";
         private const string ResultKey = "den.relics.result.v2";
-        private const string Wire = "den.relics.award.v2";
+        private const string AwardTag = "den.relics.award.v2";
         private const byte AwardCode = 185;
         private static Plugin self;
         private const int MaxSkill = 1000;
@@ -356,7 +356,7 @@ namespace RepoRelics
             else
             {
                 if (!PhotonNetwork.InRoom || winner.Item3 <= 0) return;
-                if (!PhotonNetwork.RaiseEvent(AwardCode, new object[] { Wire, winnerId, skill, receipt }, new RaiseEventOptions { TargetActors = new[] { winner.Item3 } }, SendOptions.SendReliable))
+                if (!PhotonNetwork.RaiseEvent(AwardCode, new object[] { AwardTag, winnerId, skill, receipt }, new RaiseEventOptions { TargetActors = new[] { winner.Item3 } }, SendOptions.SendReliable))
                 {
                     Logger.LogWarning("Relic award could not be sent");
                     return;
@@ -385,7 +385,7 @@ namespace RepoRelics
         {
             if (e.Code != AwardCode || !ready || blocked || !active.Value || !PhotonNetwork.InRoom || PhotonNetwork.MasterClient == null || e.Sender != PhotonNetwork.MasterClient.ActorNumber) return;
             object[] d = e.CustomData as object[];
-            if (d == null || d.Length != 4 || !Equals(d[0], Wire) || !(d[1] is string id) || id != LocalId() || !(d[2] is int s) || !(d[3] is string r)) return;
+            if (d == null || d.Length != 4 || !Equals(d[0], AwardTag) || !(d[1] is string id) || id != LocalId() || !(d[2] is int s) || !(d[3] is string r)) return;
             try { Unlock(s, r); }
             catch (Exception ex) { Logger.LogError(ex); }
         }
