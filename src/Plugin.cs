@@ -362,8 +362,7 @@ namespace RepoRelics
                     return;
                 }
             }
-            string winnerName = SemiFunc.PlayerGetName(winner.Item1);
-            Result("RELIC RECOVERED: " + winnerName + " gained " + names[skill] + " +1");
+            Result("RELIC RECOVERED: " + SemiFunc.PlayerGetName(winner.Item1) + " gained " + names[skill] + " +1");
         }
         private bool Unlock(int skill, string receipt)
         {
@@ -637,9 +636,8 @@ namespace RepoRelics
         private bool TryBounds(ValuableObject target, out Bounds b)
         {
             b = new Bounds(target.transform.position, Vector3.one * 0.5f);
-            Renderer[] rs = target.GetComponentsInChildren<Renderer>();
             bool found = false;
-            foreach (Renderer r in rs)
+            foreach (Renderer r in target.GetComponentsInChildren<Renderer>())
                 if (r != null && r.enabled && (r is MeshRenderer || r is SkinnedMeshRenderer))
                 {
                     if (!found) { b = r.bounds; found = true; }
